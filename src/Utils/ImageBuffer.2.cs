@@ -8,7 +8,7 @@ namespace Rendario.Applications.Common.Utils
     /// <summary>
     /// Used to pass images to and from unmanaged code
     /// </summary>
-    public class ImageBuffer : IDisposable
+    public partial class ImageBuffer : IDisposable
     {
         /// <summary>
         /// handle used by interop code
@@ -18,19 +18,14 @@ namespace Rendario.Applications.Common.Utils
         /// Valid only while the handle is allocated; after Dispose the address must not be used.
         /// </summary>
         public IntPtr Buffer { get { return buffer.AddrOfPinnedObject(); } }
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public int Stride { get; private set; }
-        public int Size { get { return Height * Stride; } }
-        public System.Windows.Media.PixelFormat Format { get; private set; }
         public ImageBuffer(int height, int width, System.Windows.Media.PixelFormat format)
         {
             // The array is pinned so its address stays fixed for unmanaged code until Dispose
             // frees the handle.
             buffer = GCHandle.Alloc(new byte[height * ImageUtilities.GetStride(width, format)], GCHandleType.Pinned);
             this.Width = width;
-            this.Height = height;
-            this.Stride = ImageUtilities.GetStride(width, format);
+            this.height = height;
+            this.stride = ImageUtilities.GetStride(width, format);
             this.Format = format;
         }
 

@@ -4,23 +4,12 @@ using System.Windows.Media;
 
 namespace Rendario.Applications.Common.Utils
 {
-    public class ImageBuffer : IDisposable
+    public partial class ImageBuffer : IDisposable
     {
         private int height;
         private int width;
         private int stride;
         private PixelFormat format;
-        private IntPtr buffer;
-        private bool disposed = false;
-
-        public ImageBuffer(int height, int width, PixelFormat format)
-        {
-            this.height = height;
-            this.width = width;
-            this.format = format;
-            this.stride = ImageUtilities.GetStride(width, format);
-            this.buffer = Marshal.AllocHGlobal(height * stride);
-        }
 
         public int Height
         {
@@ -44,40 +33,9 @@ namespace Rendario.Applications.Common.Utils
             set { format = value; }
         }
 
-        public IntPtr Buffer
-        {
-            get { return buffer; }
-        }
-        
         public int Size
         {
             get { return height * stride; }
         }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
-            if (!this.disposed)
-            {
-                if (disposing)
-                {
-                    Marshal.FreeHGlobal(buffer);
-                }
-
-                buffer = IntPtr.Zero;
-
-                disposed = true;
-            }
-        }
-
-        ~ImageBuffer()
-        {
-            Dispose(false);
-        }    
     }
 }

@@ -11,7 +11,7 @@ using Rendario.Logging;
 
 namespace Rendario.Applications.Common.Utils
 {
-    public class ImageFileHelper : IDisposable
+    public partial class ImageFileHelper : IDisposable
     {
         public ImageFileHelper()
         {

@@ -1724,7 +1724,7 @@ namespace Rendario.Applications.Common.Utils
                     BitmapDecoder decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
                     pixelWidth = decoder.Frames[0].PixelWidth;
                     pixelHeight = decoder.Frames[0].PixelHeight;
-                    pixelFormat = Rendario.Applications.Common.Pyramid.Utilities.ConvertPixelFormat(decoder.Frames[0].Format);
+                    pixelFormat = ConvertPixelFormat(decoder.Frames[0].Format);
 
                     return true;
                 }

@@ -1,5 +1,4 @@
-using Rendario.Common.Quantities;
-using Rendario.Imaging;
+using Rendario.Imaging.RawImage;
 using Rendario.ImageProcessing.Interface;
 using Rendario.ImageProcessing.Interface.Raw;
 using Rendario.ImageProcessing.RawImageImplementation;
@@ -142,12 +141,12 @@ namespace Rendario.Applications.Common.Utils
                 imagePatternMatcher.InputImage = (RawImage)rawImageProcessor.Conversions.Recode(InputRawImage,
                     RIPL.Reformat_Layout.ConventionalMonoChromatic,
                     ColorDepth,
-                    RawImage.Encoding.Unsigned);
+                    Encoding.GRAYSTRAIGHT);
 
                 imagePatternMatcher.PatternImage = (RawImage)rawImageProcessor.Conversions.Recode(PatternRawImage,
                     RIPL.Reformat_Layout.ConventionalMonoChromatic,
                     ColorDepth,
-                    RawImage.Encoding.Unsigned);
+                    Encoding.GRAYSTRAIGHT);
 
                 AcceptByThreshold acceptance = new AcceptByThreshold();
                 acceptance.MaxNumberOfMatches = ExpectedNumberOfMatches;
@@ -205,7 +204,7 @@ namespace Rendario.Applications.Common.Utils
         /// <param name="imageSize"></param>
         /// <param name="patternSize"></param>
         /// <returns></returns>
-        private MatchResultList TranslateCollection(IImageMatchResults matchResults, RawImage.DescriptorData imageSize, RawImage.DescriptorData patternSize)
+        private MatchResultList TranslateCollection(IImageMatchResults matchResults, DescriptorData imageSize, DescriptorData patternSize)
         {
             MatchResultList resultCollection = new MatchResultList();
 

@@ -1,4 +1,3 @@
-using Rendario.Imaging.Colorformats;
 using Rendario.Logging;
 using System;
 using System.Collections.Generic;

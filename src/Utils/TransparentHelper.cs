@@ -3,7 +3,7 @@ namespace Rendario.Applications.Common.Utils
     using System;
     using System.Runtime.InteropServices;
     using System.Drawing;
-    using Rendario.Imaging;
+    using Rendario.Imaging.RawImage;
 
     /// <summary>
     /// Turns 8- or 16-bit single-channel (K) images into new 32-bit BGRA images. The range from
@@ -13,12 +13,12 @@ namespace Rendario.Applications.Common.Utils
     {
         private bool Is8BitGray(RawImage image)
         {
-            return image.Descriptor.Encoding == RawImage.Encoding.K && image.Descriptor.Bits == 8;
+            return image.Descriptor.Encoding == Encoding.GRAYSTRAIGHT && image.Descriptor.Bits == 8;
         }
 
         private bool Is16BitGray(RawImage image)
         {
-            return image.Descriptor.Encoding == RawImage.Encoding.K && image.Descriptor.Bits == 16;
+            return image.Descriptor.Encoding == Encoding.GRAYSTRAIGHT && image.Descriptor.Bits == 16;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Rendario.Applications.Common.Utils
 
             int width = grayScaleImage.Descriptor.Width;
             int height = grayScaleImage.Descriptor.Height;
-            RawImage transparentImage = new RawImage(width, height, RawImage.Encoding.BGRA, 32, RawImage.Access.ReadWrite);
+            RawImage transparentImage = new RawImage(width, height, Encoding.BGRA, 32, Access.Modify);
 
             // Force intensity version for 8 bit gray scale
             if (Is8BitGray(grayScaleImage))
@@ -240,7 +240,7 @@ namespace Rendario.Applications.Common.Utils
 
             int width = grayScaleImage.Descriptor.Width;
             int height = grayScaleImage.Descriptor.Height;
-            RawImage transparentImage = new RawImage(width, height, RawImage.Encoding.BGRA, 32, RawImage.Access.ReadWrite);
+            RawImage transparentImage = new RawImage(width, height, Encoding.BGRA, 32, Access.Modify);
 
             // Force intensity version for 8 bit gray scale
             if (Is8BitGray(grayScaleImage))
