@@ -851,8 +851,8 @@ namespace Rendario.Applications.Common.OMETiff
 
 
                 BitmapSource bitmapSource = decoder.Frames[0];
-                // The OME-XML is expected in the first frame's metadata.
-                string xmlString = ((BitmapMetadata)bitmapSource.Metadata).Subject;
+                // The OME-XML is expected in the first frame's metadata title, where Write stores it.
+                string xmlString = ((BitmapMetadata)bitmapSource.Metadata).Title;
 
                 InitializeFromXmlString(xmlString);
 

@@ -22,9 +22,9 @@ namespace Rendario.Applications.Common.Utils
                 new WriteableBitmap(
                     image.PixelWidth,
                     image.PixelHeight, image.DpiX, image.DpiY, PixelFormats.Bgr32, null);
-            // PasteBitmap requires equal formats, so the source must already be Bgr32 or it
-            // throws.
-            Rendario.Applications.Common.Utils.ImageUtilities.PasteBitmap(bottomLayer, image, new System.Drawing.Point(0, 0));
+            // PasteBitmap requires equal formats, so the source is brought to Bgr32 first, which
+            // drops its alpha.
+            Rendario.Applications.Common.Utils.ImageUtilities.PasteBitmap(bottomLayer, new FormatConvertedBitmap(image, PixelFormats.Bgr32, null, 0.0), new System.Drawing.Point(0, 0));
             if (format != PixelFormats.Bgr32)
             {
                 return new FormatConvertedBitmap(bottomLayer, format, null, 0.0);

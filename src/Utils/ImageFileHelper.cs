@@ -27,6 +27,9 @@ namespace Rendario.Applications.Common.Utils
 
         public void OpenImageFile(string filename)
         {
+            // The previous file is released: its Tiff is closed and its Mrc helper dropped.
+            Dispose(true);
+            mrc = null;
             Progress = 0;
 
             this.filename = filename;

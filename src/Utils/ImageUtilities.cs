@@ -611,16 +611,18 @@ namespace Rendario.Applications.Common.Utils
                 int srcStrideY = srcImage.Descriptor.StrideY;
                 int destStride = destImageBuffer.Stride;
 
-                // Addresses are held as 32-bit integers, which works only in a 32-bit process.
-                int srcLine = source.ToInt32();
-                int destLine = destination.ToInt32();
-                for (int h = 0; h < subRect.Height; ++h)
+                unsafe
                 {
-                    int srcPixel = srcLine;
-                    int destPixel = destLine;
-                    memcpy(new IntPtr(destPixel), new IntPtr(srcPixel), new UIntPtr((uint)(subRect.Width * (uint)srcStrideX)));
-                    srcLine += srcStrideY;
-                    destLine += destStride;
+                    byte* srcLine = (byte*)source.ToPointer();
+                    byte* destLine = (byte*)destination.ToPointer();
+                    for (int h = 0; h < subRect.Height; ++h)
+                    {
+                        byte* srcPixel = srcLine;
+                        byte* destPixel = destLine;
+                        memcpy(new IntPtr(destPixel), new IntPtr(srcPixel), new UIntPtr((uint)(subRect.Width * (uint)srcStrideX)));
+                        srcLine += srcStrideY;
+                        destLine += destStride;
+                    }
                 }
             }
             catch (Exception e)

@@ -213,9 +213,9 @@ namespace Rendario.Applications.Common.Utils
             // from real data rather than the cleared bitmap.
             bool firstImage = imageCount == 0;
 
-            // A part at the origin is treated as one continuous block, which assumes rows are
-            // packed with no stride padding in either buffer.
-            if (offsetY == 0 && offsetX == 0)
+            // A part at the origin whose rows are packed and as wide as the target's is walked as
+            // one continuous block; any other part is walked row by row.
+            if (offsetY == 0 && offsetX == 0 && sourceStride == width * sizeOfColorDepth && targetStride == sourceStride)
             {
                 byte* target = baseTargetBuffer;
                 byte* source = baseSourceBuffer;
@@ -261,8 +261,8 @@ namespace Rendario.Applications.Common.Utils
             }
             else
             {
-                // Parts with an offset are addressed per row through both strides so they land at
-                // their place in the full bitmap.
+                // Other parts are addressed per row through both strides so they land at their
+                // place in the full bitmap.
                 if (imagePart.Image.Format.BitsPerPixel == 16)
                 {
                     for (int y = 0; y < height; y++)

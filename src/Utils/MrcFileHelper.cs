@@ -301,11 +301,11 @@ namespace Rendario.Applications.Common.Utils
 
         WriteableBitmap GetOrCreateWriteableBitmap(int width, int height, PixelFormat format)
         {
-            // A larger bitmap of the same format is reused, so a shorter last stripe can be handed
-            // over in a bitmap taller than the stripe.
+            // Only a bitmap of the same size and format is reused, so a shorter last stripe gets a
+            // bitmap of its own height.
             if (bitmap != null &&
-                bitmap.Width >= width &&
-                bitmap.Height >= height &&
+                bitmap.PixelWidth == width &&
+                bitmap.PixelHeight == height &&
                 bitmap.Format == format)
             {
                 return bitmap;
