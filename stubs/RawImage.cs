@@ -27,10 +27,10 @@ namespace Rendario.Imaging.RawImage
     public class RawImage
     {
         private readonly byte[] pixels;
+        private GCHandle handle;
 
         /// <summary>The whole buffer, for the other stand-ins of this library.</summary>
         internal byte[] Pixels { get { return pixels; } }
-        private GCHandle handle;
 
         public RawImage(int width, int height, Encoding encoding, int bits, Access access)
         {
@@ -56,7 +56,8 @@ namespace Rendario.Imaging.RawImage
 
         ~RawImage()
         {
-            handle.Free();
+            if (handle.IsAllocated)
+                handle.Free();
         }
 
         public DescriptorData Descriptor { get; private set; }
@@ -83,10 +84,6 @@ namespace Rendario.Imaging.RawImage
             /// <summary>Address of the given byte offset in the image buffer.</summary>
             public IntPtr Ptr(int byteOffset)
             {
-                if (image == null)
-                    throw new ObjectDisposedException("accessor");
-                if (byteOffset < 0 || byteOffset > image.pixels.Length)
-                    throw new ArgumentOutOfRangeException("byteOffset");
                 return image.handle.AddrOfPinnedObject() + byteOffset;
             }
 

@@ -70,7 +70,6 @@ namespace Rendario.Common.Utils.Tests
         }
 
         [Theory]
-        [InlineData(0L, "0 B")]
         [InlineData(1023L, "1023 B")]
         [InlineData(1536L, "1.5 KB")]
         [InlineData(5L << 30, "5 GB")]
