@@ -105,6 +105,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             int mapWidth = input.Width - pattern.Width + 1;
             int mapHeight = input.Height - pattern.Height + 1;
             double[] scores = new double[mapWidth * mapHeight];
+            var matchImage = new RawImage(mapWidth, mapHeight, Encoding.GRAYSTRAIGHT, 16, Access.Modify);
             for (int oy = 0; oy < mapHeight; oy++)
             {
                 for (int ox = 0; ox < mapWidth; ox++)
@@ -118,18 +119,18 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         cross += v * patternValues[i];
                     }
                     double windowEnergy = sumSquares - sum * sum / n;
-                    scores[oy * mapWidth + ox] = windowEnergy > 0 && patternEnergy > 0 ? cross / Math.Sqrt(windowEnergy * patternEnergy) : 0;
+                    double score = windowEnergy > 0 && patternEnergy > 0 ? cross / Math.Sqrt(windowEnergy * patternEnergy) : 0;
+                    scores[oy * mapWidth + ox] = score;
+                    RIPL.SetGrey16(matchImage, ox, oy, (int)(Math.Max(0, Math.Min(1, score)) * 65535));
                 }
             }
 
-            var matchImage = new RawImage(mapWidth, mapHeight, Encoding.GRAYSTRAIGHT, 16, Access.Modify);
             var results = new ImageMatchResults { ImageMatchStatus = SuccesStatus.Succesful, MatchImage = matchImage };
             var accepted = new List<Point>();
             foreach (int index in Enumerable.Range(0, scores.Length).OrderByDescending(i => scores[i]))
             {
-                RIPL.SetGrey16(matchImage, index % mapWidth, index / mapWidth, (int)(Math.Max(0, Math.Min(1, scores[index])) * 65535));
                 if (accepted.Count >= Acceptance.MaxNumberOfMatches || scores[index] <= Acceptance.Threshold)
-                    continue;
+                    break;
                 var place = new Point(index % mapWidth, index / mapWidth);
                 if (accepted.Any(a => Math.Abs(a.X - place.X) < pattern.Width && Math.Abs(a.Y - place.Y) < pattern.Height))
                     continue;
