@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Rendario.Applications;
 using Xunit;
 
@@ -31,7 +32,9 @@ namespace Rendario.Common.Utils.Tests
             {
                 Trace.Listeners.Remove(listener);
             }
-            string[] lines = log.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // Other tests may log at the same time; only this logger's lines are looked at.
+            string[] lines = log.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(line => line.Contains(" Scan: ")).ToArray();
             Assert.Equal("Warning [Information] Scan: started", lines[0]);
             Assert.StartsWith("Error [Error] Scan: failed System.InvalidOperationException: boom", lines[1]);
         }
