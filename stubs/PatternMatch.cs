@@ -94,9 +94,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // Pattern deviations from its mean; their sum is zero, so the correlation needs no
             // window mean in its numerator.
             int n = pattern.Width * pattern.Height;
-            double[] patternValues = new double[n];
-            for (int i = 0; i < n; i++)
-                patternValues[i] = RIPL.GetGrey16(PatternImage, i % pattern.Width, i / pattern.Width);
+            double[] patternValues = GreyValues(PatternImage);
+            double[] inputValues = GreyValues(InputImage);
             double patternMean = patternValues.Average();
             for (int i = 0; i < n; i++)
                 patternValues[i] -= patternMean;
@@ -113,7 +112,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     double sum = 0, sumSquares = 0, cross = 0;
                     for (int i = 0; i < n; i++)
                     {
-                        double v = RIPL.GetGrey16(InputImage, ox + i % pattern.Width, oy + i / pattern.Width);
+                        double v = inputValues[(oy + i / pattern.Width) * input.Width + ox + i % pattern.Width];
                         sum += v;
                         sumSquares += v * v;
                         cross += v * patternValues[i];
@@ -143,6 +142,16 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 });
             }
             return results;
+        }
+
+        /// <summary>The grey values of an image, read once, row by row.</summary>
+        private static double[] GreyValues(RawImage image)
+        {
+            int width = image.Descriptor.Width;
+            var values = new double[width * image.Descriptor.Height];
+            for (int i = 0; i < values.Length; i++)
+                values[i] = RIPL.GetGrey16(image, i % width, i / width);
+            return values;
         }
     }
 
