@@ -77,6 +77,36 @@ namespace Rendario.Common.Utils.Tests
         }
 
         [Fact]
+        public void ReadStripGivesBigEndianSamplesInMachineOrder()
+        {
+            string path = Path.Combine(folder, "bigendian.tif");
+            using (Tiff tiff = Tiff.Open(path, "wb"))
+            {
+                tiff.SetWidth(3);
+                tiff.SetHeight(4);
+                tiff.SetSamplesPerPixel(1);
+                tiff.SetBitsPerSample(16);
+                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                tiff.SetCompression(Compression.NONE);
+                tiff.SetRowsPerStrip(2);
+                for (int y = 0; y < 4; y++)
+                {
+                    var row = new byte[6];
+                    BitConverter.GetBytes((ushort)(0x0201 + 8 * y)).CopyTo(row, 2);
+                    tiff.WriteScanline(row, y);
+                }
+            }
+
+            using (Tiff tiff = Tiff.Open(path, "r"))
+            {
+                var buffer = new byte[12];
+                Assert.Equal(12, tiff.ReadStrip(1, buffer, 0));
+                Assert.Equal(0x0211, BitConverter.ToUInt16(buffer, 2));
+                Assert.Equal(0x0219, BitConverter.ToUInt16(buffer, 8));
+            }
+        }
+
+        [Fact]
         public void TiledTiffCountsPartialTiles()
         {
             string path = Path.Combine(folder, "tiled.tif");

@@ -380,18 +380,9 @@ namespace Rendario.Applications.Common.Utils
         /// <returns>System.Int32.</returns>
         public static int ReadStrip(this Tiff image, int stripNumber, byte[] buffer, int offset)
         {
-            // Any compression other than NONE goes through ReadEncodedStrip. Uncompressed strips
-            // are read raw, skipping the decode step.
-            bool compression = image.Compression() != BitMiracle.LibTiff.Classic.Compression.NONE;
-
-            if (compression)
-            {
-                // Reads at most the space left after offset and returns the number of bytes read,
-                // or -1 on error.
-                return image.ReadEncodedStrip(stripNumber, buffer, offset, buffer.Length - offset);
-            }
-
-            return image.ReadRawStrip(stripNumber, buffer, offset, buffer.Length - offset);
+            // Reads at most the space left after offset, decoded and byte-swapped to the machine's
+            // order, and returns the number of bytes read, or -1 on error.
+            return image.ReadEncodedStrip(stripNumber, buffer, offset, buffer.Length - offset);
         }
     }
 }
