@@ -283,9 +283,9 @@ namespace Rendario.Applications.Common.Utils
 
                 if (numStripes > 1)
                 {
-                    bitmap = NewWriteableBitmap(width, stripeHeight, tiff.PixelFormat());
                     for (int i = 0; i < numStripes - 1; i++)
                     {
+                        bitmap = NewWriteableBitmap(width, stripeHeight, tiff.PixelFormat());
                         ReadStripe(tiff, stripsPerStripe, stripsData, bitmap, rect, pointer, i*stripsPerStripe);
                         Progress = i/(double) numStripes;
                         yield return
@@ -385,7 +385,7 @@ namespace Rendario.Applications.Common.Utils
             int tileHeight = tiff.TileHeight();
             PixelFormat pixelFormat = tiff.PixelFormat();
 
-            WriteableBitmap bitmap = NewWriteableBitmap(tileWidth, tileHeight, pixelFormat);
+            WriteableBitmap bitmap;
             int tileSize = tiff.TileSize();
 
             byte[] buffer = new byte[tileSize];
@@ -412,14 +412,6 @@ namespace Rendario.Applications.Common.Utils
                     {
                         int remainingHeight = height - y;
                         rect.Height = remainingHeight;
-                        bitmap = NewWriteableBitmap(rect.Width, rect.Height, pixelFormat);
-                    }
-                    else
-                    {
-                        if (bitmap.PixelWidth < tileWidth)
-                        {
-                            bitmap = NewWriteableBitmap(rect.Width, rect.Height, pixelFormat);
-                        }
                     }
 
                     for (int column = 0; column < columns; column++)
@@ -429,7 +421,7 @@ namespace Rendario.Applications.Common.Utils
                         {
                             throw new IOException(string.Format("Error reading tile {0},{1}", row, column));
                         }
-                        if (bitmap.Format == PixelFormats.Bgra32)
+                        if (pixelFormat == PixelFormats.Bgra32)
                         {
                             SwapBlueRedChannels(pointer, tileSize);
                         }
@@ -438,14 +430,14 @@ namespace Rendario.Applications.Common.Utils
                         {
                             int remainingWidth = width - x;
                             rect.Width = remainingWidth;
-                            bitmap = NewWriteableBitmap(rect.Width, rect.Height, pixelFormat);
                         }
+                        bitmap = NewWriteableBitmap(rect.Width, rect.Height, pixelFormat);
 
                         bitmap.Lock();
                         bitmap.WritePixels(rect, pointer, tileSize, tileStride);
                         bitmap.AddDirtyRect(rect);
                         bitmap.Unlock();
-                        Progress = (row*columns + column)/(double) (rows*columns);
+                        Progress = (row*columns + column + 1)/(double) (rows*columns);
                         yield return
                             new ImagePart(
                                 new Rectangle(x, y, bitmap.PixelWidth, bitmap.PixelHeight), bitmap);

@@ -258,7 +258,7 @@ namespace Rendario.Applications.Common.Utils
                     bitmapRect.Height = restRows;
                     bitmap = new WriteableBitmap(bitmapRect.Width, bitmapRect.Height, 90, 90, pixelFormat, null);
                 }
-                else if (bitmap.Width < tileWidth)
+                else if (bitmap.PixelWidth < tileWidth)
                 {
                     bitmap = new WriteableBitmap(bitmapRect.Width, bitmapRect.Height, 90, 90, pixelFormat, null);
                 }

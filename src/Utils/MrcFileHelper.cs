@@ -359,7 +359,7 @@ namespace Rendario.Applications.Common.Utils
             for (int row = height - 1; row >= 0; row -=1)
             {
                 System.Runtime.InteropServices.Marshal.Copy(buffer, row * stride, target, stride);
-                target += stride;
+                target += bitmap.BackBufferStride;
             }
             bitmap.Unlock();
             var imagePart = new ImageFileHelper.ImagePart(new Rectangle(x, y, width, height), bitmap);
