@@ -198,9 +198,8 @@ namespace Rendario.Applications.Common.OMETiff
 
         private Color String2Color(string str)
         {
-            // ColorConverter reads the hex digits as colour bytes. Eight digits include alpha, and
-            // fewer digits are read as a shorter colour form.
-            return (Color)ColorConverter.ConvertFromString(string.Format("#{0}", int.Parse(str).ToString("X")));
+            // ColorConverter reads the eight hex digits as #AARRGGBB.
+            return (Color)ColorConverter.ConvertFromString(string.Format("#{0}", int.Parse(str).ToString("X8")));
         }
         #endregion 
     }
@@ -339,6 +338,7 @@ namespace Rendario.Applications.Common.OMETiff
                 if (dimensionOrder != value)
                 {
                     dimensionOrder = value;
+                    xmlPixels.SetAttribute("DimensionOrder", dimensionOrder);
                     UpdatePlanes();
                 }
             }
@@ -754,7 +754,8 @@ namespace Rendario.Applications.Common.OMETiff
                                 {
                                     if (xmlns.Key != null && xmlns.Key.Length > 0)
                                     {
-                                        omeWritePrefix = omeWritePrefix = xmlns.Key;
+                                        omeWritePrefix = xmlns.Key;
+                                        omeReadPrefix = omeWritePrefix + ":";
                                         break;
                                     }
                                     else
@@ -809,6 +810,7 @@ namespace Rendario.Applications.Common.OMETiff
                             xmlTimestamp = xmlDocument.CreateElement(omeWritePrefix, "AcquiredDate", xmlNamespaceManager.LookupNamespace(omeWritePrefix));
                             xmlImage.AppendChild(xmlTimestamp);
                             timestamp = DateTime.Now;
+                            xmlTimestamp.InnerText = timestamp.ToString("s");
                         }
                         else
                         {

@@ -1650,6 +1650,10 @@ namespace Rendario.Applications.Common.Utils
             {
                 bitmap.Palette = palete;
             }
+            else if (bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed)
+            {
+                bitmap.Palette = CreateGrayscalePalette();
+            }
 
             return bitmap;
         }
