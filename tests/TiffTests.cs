@@ -21,11 +21,14 @@ namespace Rendario.Common.Utils.Tests
             Directory.Delete(folder, true);
         }
 
-        /// <summary>Writes a 16-bit grey 5x4 image in strips of 2 rows, each pixel x + 10 * y.</summary>
-        private string WriteStrippedTiff(Compression compression)
+        /// <summary>
+        /// Writes a 16-bit grey 5x4 image in strips of 2 rows, each pixel x + 10 * y; mode "wb"
+        /// writes it big-endian.
+        /// </summary>
+        private string WriteStrippedTiff(Compression compression, string mode = "w")
         {
-            string path = Path.Combine(folder, compression + ".tif");
-            using (Tiff tiff = Tiff.Open(path, "w"))
+            string path = Path.Combine(folder, compression + mode + ".tif");
+            using (Tiff tiff = Tiff.Open(path, mode))
             {
                 tiff.SetWidth(5);
                 tiff.SetHeight(4);
@@ -48,11 +51,12 @@ namespace Rendario.Common.Utils.Tests
         }
 
         [Theory]
-        [InlineData(Compression.NONE)]
-        [InlineData(Compression.DEFLATE)]
-        public void StrippedTiffGeometryAndReadStrip(Compression compression)
+        [InlineData(Compression.NONE, "w")]
+        [InlineData(Compression.DEFLATE, "w")]
+        [InlineData(Compression.NONE, "wb")]
+        public void StrippedTiffGeometryAndReadStrip(Compression compression, string mode)
         {
-            using (Tiff tiff = Tiff.Open(WriteStrippedTiff(compression), "r"))
+            using (Tiff tiff = Tiff.Open(WriteStrippedTiff(compression, mode), "r"))
             {
                 Assert.Equal(5, tiff.Width());
                 Assert.Equal(4, tiff.Height());
@@ -73,36 +77,6 @@ namespace Rendario.Common.Utils.Tests
                 Assert.Equal(0, BitConverter.ToUInt16(buffer, 0));
                 Assert.Equal(14, BitConverter.ToUInt16(buffer, 18));
                 Assert.Equal(34, BitConverter.ToUInt16(buffer, 38));
-            }
-        }
-
-        [Fact]
-        public void ReadStripGivesBigEndianSamplesInMachineOrder()
-        {
-            string path = Path.Combine(folder, "bigendian.tif");
-            using (Tiff tiff = Tiff.Open(path, "wb"))
-            {
-                tiff.SetWidth(3);
-                tiff.SetHeight(4);
-                tiff.SetSamplesPerPixel(1);
-                tiff.SetBitsPerSample(16);
-                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
-                tiff.SetCompression(Compression.NONE);
-                tiff.SetRowsPerStrip(2);
-                for (int y = 0; y < 4; y++)
-                {
-                    var row = new byte[6];
-                    BitConverter.GetBytes((ushort)(0x0201 + 8 * y)).CopyTo(row, 2);
-                    tiff.WriteScanline(row, y);
-                }
-            }
-
-            using (Tiff tiff = Tiff.Open(path, "r"))
-            {
-                var buffer = new byte[12];
-                Assert.Equal(12, tiff.ReadStrip(1, buffer, 0));
-                Assert.Equal(0x0211, BitConverter.ToUInt16(buffer, 2));
-                Assert.Equal(0x0219, BitConverter.ToUInt16(buffer, 8));
             }
         }
 
