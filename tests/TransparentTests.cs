@@ -39,7 +39,7 @@ namespace Rendario.Common.Utils.Tests
             RawImage tinted = new TransparentHelper().MakeTransparent(grey, TransparentColor.Red, 0f, 1f);
 
             Assert.Equal(Encoding.BGRA, tinted.Descriptor.Encoding);
-            Assert.Equal(new byte[] { 0, 0, 0, 127, 99, 0, 0, 127 }, Bytes(tinted));
+            Assert.Equal(new byte[] { 0, 0, 0, 127, 0, 0, 99, 127 }, Bytes(tinted));
         }
 
         [Fact]

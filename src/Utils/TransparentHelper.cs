@@ -119,9 +119,9 @@ namespace Rendario.Applications.Common.Utils
                             red = (byte)(255 - red);
                         }
 
-                        destinationBytes[offset] = red;
+                        destinationBytes[offset] = blue;
                         destinationBytes[offset + 1] = green;
-                        destinationBytes[offset + 2] = blue;
+                        destinationBytes[offset + 2] = red;
                         // Every pixel gets the same alpha, so intensity changes colour but not
                         // opacity.
                         destinationBytes[offset + 3] = alpha;
@@ -186,9 +186,9 @@ namespace Rendario.Applications.Common.Utils
 
                         // The product stays in int range, since at most 65535 × 255 = 16711425,
                         // and the result lies from 0 to 255.
-                        byte blue = (byte)(displayRed ? src * redMultiplier / 65535 : 0);
+                        byte blue = (byte)(displayBlue ? src * blueMultiplier / 65535 : 0);
                         byte green = (byte)(displayGreen ? src * greenMultiplier / 65535 : 0);
-                        byte red = (byte)(displayBlue ? src * blueMultiplier / 65535 : 0);
+                        byte red = (byte)(displayRed ? src * redMultiplier / 65535 : 0);
 
                         if (invert)
                         {
