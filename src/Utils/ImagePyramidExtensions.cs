@@ -42,7 +42,7 @@ namespace Rendario.Applications.Common.Utils
 
                     // Images of up to MaxImageSize pixels are decoded in one piece. Larger ones
                     // are read in pieces so that only one piece is held in memory at a time.
-                    if (tiff.Height()*tiff.Width() <= MaxImageSize)
+                    if ((long)tiff.Height()*tiff.Width() <= MaxImageSize)
                     {
                         DrawWholeImage(filename, imagePyramid, destRect);
                     }

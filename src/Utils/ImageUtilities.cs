@@ -1135,10 +1135,13 @@ namespace Rendario.Applications.Common.Utils
         /// <returns>8-bit grayscale WPF image with transparency.</returns>
         public static BitmapSource ConvertToTransparentGrayscale(BitmapSource bitmapSource)
         {
+            // Grey levels index the transparent grayscale palette, so level 0 becomes transparent.
+            var palette = new BitmapPalette(CreateTransparentGrayscalePalette().Entries
+                .Select(c => System.Windows.Media.Color.FromArgb(c.A, c.R, c.G, c.B)).ToList());
             WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight,
-                bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Gray8, null);
-            // The stride is built from the source bit depth but written to an 8-bit target, so the
-            // source must already be 8 bits per pixel.
+                bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Indexed8, palette);
+            // Any source format is first converted to 8-bit grey, one byte per pixel.
+            bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             int stride = bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel / 8);
             byte[] raster = new byte[stride * bitmapSource.PixelHeight];
             bitmapSource.CopyPixels(raster, stride, 0);
@@ -1179,6 +1182,7 @@ namespace Rendario.Applications.Common.Utils
         {
             WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight,
                 bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Gray8, null);
+            bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             int stride = bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel / 8);
             byte[] raster = new byte[stride * bitmapSource.PixelHeight];
             bitmapSource.CopyPixels(raster, stride, 0);

@@ -187,9 +187,9 @@ namespace Rendario.Applications.Common.Utils
                 };
             }
 
-            // Results are measured against the original input and pattern descriptors, not the
-            // scaled pattern.
-            MatchResultList results = TranslateCollection(matchResults, InputRawImage.Descriptor, PatternRawImage.Descriptor);
+            // Results are measured against the original input and the pattern as it was searched,
+            // scaled where Scale is set.
+            MatchResultList results = TranslateCollection(matchResults, InputRawImage.Descriptor, imagePatternMatcher.PatternImage.Descriptor);
 
             MatchImage = new AdornedImage((RawImage)matchResults.MatchImage, null);
 

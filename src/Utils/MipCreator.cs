@@ -83,13 +83,13 @@ namespace Rendario.Applications.Common.Utils
                 if (targetBitmap != null)
                 {
                     // A size or format change discards the running projection and starts a new
-                    // bitmap, but imageCount is not reset, so averaging continues with the old
-                    // count.
+                    // bitmap and a new count, so the next image is copied as the first one.
                     if (targetBitmap.Width != imageHelper.Width ||
                         targetBitmap.Height != imageHelper.Height ||
                         targetBitmap.Format != imageHelper.PixelFormat)
                     {
                         targetBitmap = null;
+                        imageCount = 0;
                     }
                 }
 
@@ -347,10 +347,11 @@ namespace Rendario.Applications.Common.Utils
         #region IDisposable Members
 
         /// <summary>
-        /// Resources are only released through Close; Dispose does nothing.
+        /// Releases the same resources as Close.
         /// </summary>
         public void Dispose()
         {
+            Close();
         }
 
         #endregion

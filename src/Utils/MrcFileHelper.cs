@@ -361,6 +361,7 @@ namespace Rendario.Applications.Common.Utils
                 System.Runtime.InteropServices.Marshal.Copy(buffer, row * stride, target, stride);
                 target += bitmap.BackBufferStride;
             }
+            bitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
             bitmap.Unlock();
             var imagePart = new ImageFileHelper.ImagePart(new Rectangle(x, y, width, height), bitmap);
             return imagePart;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using BitMiracle.LibTiff.Classic;
 using Rendario.Common.Metadata;
 
@@ -12,6 +13,10 @@ namespace Rendario.Applications.Common.Utils
             {
                 using (Tiff tiff = Tiff.Open(filename, "r"))
                 {
+                    if (tiff == null)
+                    {
+                        throw new FileLoadException(string.Format("Image file {0} not found.", filename));
+                    }
                     FieldValue[] value = tiff.GetField(RendarioTiffTagExtender.TIFFTAG_RENDARIO_PRIVATEDATA_XML);
                     ThrowIfFieldValueIsEmpty(value);
                     return MetadataQuantified.Deserialize(value[0].ToString());
@@ -26,6 +31,10 @@ namespace Rendario.Applications.Common.Utils
                 string data = metaData.Serialize();
                 using (Tiff tiff = Tiff.Open(filename, "a"))
                 {
+                    if (tiff == null)
+                    {
+                        throw new FileLoadException(string.Format("Image file {0} not found.", filename));
+                    }
                     tiff.SetDirectory(0);
                     tiff.SetField(RendarioTiffTagExtender.TIFFTAG_RENDARIO_PRIVATEDATA_XML, data);
                     tiff.CheckpointDirectory();
