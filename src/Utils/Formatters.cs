@@ -26,8 +26,7 @@ namespace Rendario.Applications.Common.Utils
             }
 
             double localizedFormattedValue = size / (double)(1L << shift);
-            var fmt = string.Format("{0:0.#} {1}B", localizedFormattedValue, units);
-            return fmt; 
+            return string.Format("{0:0.#} {1}B", localizedFormattedValue, units);
         }
     }
 }

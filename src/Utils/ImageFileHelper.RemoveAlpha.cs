@@ -24,7 +24,7 @@ namespace Rendario.Applications.Common.Utils
                     image.PixelHeight, image.DpiX, image.DpiY, PixelFormats.Bgr32, null);
             // PasteBitmap requires equal formats, so the source is brought to Bgr32 first, which
             // drops its alpha.
-            Rendario.Applications.Common.Utils.ImageUtilities.PasteBitmap(bottomLayer, new FormatConvertedBitmap(image, PixelFormats.Bgr32, null, 0.0), new System.Drawing.Point(0, 0));
+            ImageUtilities.PasteBitmap(bottomLayer, new FormatConvertedBitmap(image, PixelFormats.Bgr32, null, 0.0), new System.Drawing.Point(0, 0));
             if (format != PixelFormats.Bgr32)
             {
                 return new FormatConvertedBitmap(bottomLayer, format, null, 0.0);

@@ -238,7 +238,7 @@ namespace Rendario.Applications.Common.Utils
                         }
                     }
 
-                    Point position = TranslatePixelsToLogicalCoordinates(match.Position, (int)imageSize.Width, (int)imageSize.Height);
+                    Point position = TranslatePixelsToLogicalCoordinates(match.Position, imageSize.Width, imageSize.Height);
                     resultCollection.Add(new MatchResult(match.Score, position,
                         (double)match.Rotation));
                 }

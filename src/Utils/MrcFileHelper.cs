@@ -363,8 +363,7 @@ namespace Rendario.Applications.Common.Utils
             }
             bitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
             bitmap.Unlock();
-            var imagePart = new ImageFileHelper.ImagePart(new Rectangle(x, y, width, height), bitmap);
-            return imagePart;
+            return new ImageFileHelper.ImagePart(new Rectangle(x, y, width, height), bitmap);
         }
 
         public int PixelWidth
