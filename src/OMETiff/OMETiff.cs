@@ -860,7 +860,7 @@ namespace Rendario.Applications.Common.OMETiff
 
                 for (int i = 0; i < decoder.Frames.Count; i++)
                 {
-                    var bitmapSource2 = decoder.Frames[i];
+                    var frame = decoder.Frames[i];
 
                     // Frames beyond the planes listed in the XML get new default planes. Frames
                     // are matched to planes by position, then the planes are renumbered from the
@@ -868,7 +868,7 @@ namespace Rendario.Applications.Common.OMETiff
                     if (pixels.Planes.Count <= i)
                         pixels.AddPlane();
 
-                    pixels.Planes[i].BitmapSource = bitmapSource2;
+                    pixels.Planes[i].BitmapSource = frame;
                 }
 
                 pixels.UpdatePlanesOrdering();

@@ -208,8 +208,8 @@ namespace Rendario.Applications.Common.Utils
 
                 int stripeHeight = CalculateStripeHeight(bitmapSource.PixelWidth);
 
-                int stripecount = (int) Math.Ceiling(bitmapSource.PixelHeight/(double) stripeHeight);
-                for (int stripeIndex = 0; stripeIndex < stripecount; stripeIndex++)
+                int stripeCount = (int) Math.Ceiling(bitmapSource.PixelHeight/(double) stripeHeight);
+                for (int stripeIndex = 0; stripeIndex < stripeCount; stripeIndex++)
                 {
                     Int32Rect sourceRect =
                         new Int32Rect(0, stripeIndex*stripeHeight, bitmapSource.PixelWidth, stripeHeight);
@@ -230,10 +230,10 @@ namespace Rendario.Applications.Common.Utils
             }
         }
 
-        private int CalculateStripeHeight(int pixeWidth)
+        private int CalculateStripeHeight(int pixelWidth)
         {
             int stripeHeight = 1024;
-            while ((stripeHeight + 1024)*pixeWidth < MaxImageSize)
+            while ((stripeHeight + 1024)*pixelWidth < MaxImageSize)
             {
                 stripeHeight += 1024;
             }

@@ -74,24 +74,24 @@ namespace Rendario.Applications.Common.Utils
                 var decoder = new TiffBitmapDecoder(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
                 var original = decoder.Frames[0];
 
-                var stripsPerStripe = 1024;
+                var stripeHeight = 1024;
                 // Adds 1024 rows at a time while the next band would stay below MaxImageSize
                 // pixels. The band is always at least 1024 rows, even for very wide images.
-                for (; (stripsPerStripe + 1024)*original.PixelWidth < MaxImageSize; stripsPerStripe += 1024)
+                for (; (stripeHeight + 1024)*original.PixelWidth < MaxImageSize; stripeHeight += 1024)
                 {
                 }
                 var destRect = new Rectangle
                                    {
-                                       Height = stripsPerStripe,
+                                       Height = stripeHeight,
                                        Width = original.PixelWidth,
                                        X = wholeDestRect.X
                                    };
-                var iterations = (int) Math.Ceiling(1d*original.PixelHeight/stripsPerStripe);
+                var iterations = (int) Math.Ceiling(1d*original.PixelHeight/stripeHeight);
                 for (int i = 0; i < iterations; i++)
                 {
-                    destRect.Y = wholeDestRect.Y + i * stripsPerStripe;
+                    destRect.Y = wholeDestRect.Y + i * stripeHeight;
 
-                    var stripRect = new Int32Rect(0, i * stripsPerStripe, original.PixelWidth, stripsPerStripe);
+                    var stripRect = new Int32Rect(0, i * stripeHeight, original.PixelWidth, stripeHeight);
                     // The last band is cut to the rows that remain, so the crop stays inside the
                     // source frame.
                     if (stripRect.Y + stripRect.Height > original.PixelHeight)
@@ -122,17 +122,17 @@ namespace Rendario.Applications.Common.Utils
         {
             int width = tiff.Width();
             int height = tiff.Height();
-            int numStripes = tiff.NumberOfStrips();
+            int numberOfStrips = tiff.NumberOfStrips();
             int stripHeight = tiff.RowsPerStrip();
             var stripSize = tiff.StripSize();
-            int  stripesRead = 1;
+            int  stripsPerStripe = 1;
             // Grows the group one strip at a time while the next group's byte size stays below
-            // MaxImageSize, and never past the file's strip count. stripesRead stays at least 1
+            // MaxImageSize, and never past the file's strip count. stripsPerStripe stays at least 1
             // even when a single strip is already larger than the limit.
-            for (; (stripesRead + 1)*stripSize < MaxImageSize && stripesRead < numStripes; stripesRead++)
+            for (; (stripsPerStripe + 1)*stripSize < MaxImageSize && stripsPerStripe < numberOfStrips; stripsPerStripe++)
             {
             }
-            var superStripHeight = stripesRead*stripHeight;
+            var superStripHeight = stripsPerStripe*stripHeight;
             var iterations = (height + superStripHeight - 1)/superStripHeight;
             // Height of the last band: what is left after the full bands. With height 10000 and
             // superStripHeight 4096, iterations is 3 and superStripMod is 10000 - 8192 = 1808.
@@ -146,7 +146,7 @@ namespace Rendario.Applications.Common.Utils
                 X = wholeDestRect.X
             };
 
-            var stripsData = new byte[stripesRead * tiff.StripSize()];
+            var stripsData = new byte[stripsPerStripe * tiff.StripSize()];
             // The buffer stays pinned so that its address can be passed to SwapBlueRedChannels and
             // WritePixels as a raw pointer. It must stay pinned until handle.Free at the end.
             var handle = System.Runtime.InteropServices.GCHandle.Alloc(stripsData,
@@ -156,18 +156,18 @@ namespace Rendario.Applications.Common.Utils
             // shorter last band gets its own bitmap below, sized to superStripMod.
             for (int i = 0; i < iterations - 1; i++)
             {
-                ReadStripe(tiff, stripesRead, stripsData, bitmap, destRect, pointer, i*stripesRead);
+                ReadStripe(tiff, stripsPerStripe, stripsData, bitmap, destRect, pointer, i*stripsPerStripe);
                 wholeBitmapDestRect.Y = wholeDestRect.Y + i * superStripHeight;
                 imagePyramid.DrawImage(bitmap, wholeBitmapDestRect);
             }
             bitmap = new WriteableBitmap(width, superStripMod, 96, 96, tiff.PixelFormat(), null);
             destRect = new Int32Rect(0, 0, width, superStripMod);
-            var startStripe = (iterations - 1) * stripesRead;
-            // Strip count for the last band. It can be smaller than stripesRead, so the buffer
+            var startStrip = (iterations - 1) * stripsPerStripe;
+            // Strip count for the last band. It can be smaller than stripsPerStripe, so the buffer
             // sized for a full group always holds it.
-            var remainingStripes = numStripes - startStripe;
-            ReadStripe(tiff, remainingStripes, stripsData, bitmap, destRect, pointer, startStripe);
-            wholeBitmapDestRect.Y = wholeDestRect.Y + startStripe*stripHeight;
+            var remainingStrips = numberOfStrips - startStrip;
+            ReadStripe(tiff, remainingStrips, stripsData, bitmap, destRect, pointer, startStrip);
+            wholeBitmapDestRect.Y = wholeDestRect.Y + startStrip*stripHeight;
             wholeBitmapDestRect.Height = superStripMod;
             imagePyramid.DrawImage(bitmap, wholeBitmapDestRect);
             handle.Free();
@@ -208,10 +208,10 @@ namespace Rendario.Applications.Common.Utils
             int pos = 0;
             while (pos < totalBytes)
             {
-                byte oldByte = bitmapPointer[2];
-                byte blueByte = bitmapPointer[0];
-                bitmapPointer[2] = blueByte;
-                bitmapPointer[0] = oldByte;
+                byte blue = bitmapPointer[2];
+                byte red = bitmapPointer[0];
+                bitmapPointer[2] = red;
+                bitmapPointer[0] = blue;
                 pos += 4;
                 bitmapPointer += 4;
             }

@@ -291,23 +291,23 @@ namespace Rendario.Applications.Common.Utils
                 {
                     throw new ArgumentException(String.Format("Incompatible pixelFormats: src: {0} dest: {1}/{2}", srcImage.PixelFormat, destImage.Descriptor.Encoding, destImage.Descriptor.Bits));
                 }
-                BitmapData destData = srcImage.LockBits(
+                BitmapData srcData = srcImage.LockBits(
                            new Rectangle(0, 0, srcImage.Width, srcImage.Height),
                            ImageLockMode.ReadOnly, srcImage.PixelFormat);
                 try
                 {
-                    int strideSrcImage = destData.Stride;
+                    int strideSrcImage = srcData.Stride;
                     int destStrideImage = destImage.Descriptor.StrideY;
                     int destStrideX = destImage.Descriptor.StrideX;
                     unsafe
                     {
 
-                        byte* srcScan0 = (byte*)destData.Scan0.ToPointer();
+                        byte* srcScan0 = (byte*)srcData.Scan0.ToPointer();
                         byte* destScan0 = (byte*)dest.ToPointer();
 
                         if (isMultiByte)
                         {
-                            for (int h = 0; h < destData.Height; ++h)
+                            for (int h = 0; h < srcData.Height; ++h)
                             {
                                 byte* src = srcScan0;
                                 byte* destp = destScan0;
@@ -337,7 +337,7 @@ namespace Rendario.Applications.Common.Utils
                         }
                         else
                         {
-                            for (int h = 0; h < destData.Height; ++h)
+                            for (int h = 0; h < srcData.Height; ++h)
                             {
                                 // Each row copies Width * strideSrc bytes; the source row padding
                                 // is skipped by advancing with the bitmap stride.
@@ -351,7 +351,7 @@ namespace Rendario.Applications.Common.Utils
                 }
                 finally
                 {
-                    srcImage.UnlockBits(destData);
+                    srcImage.UnlockBits(srcData);
                 }
             }
             catch (Exception e)
@@ -879,13 +879,13 @@ namespace Rendario.Applications.Common.Utils
                         byte* dest = (byte*)destAccessor.Ptr(destOffset).ToPointer();
                         for (int j = 0; j < srcImage.Descriptor.Width; ++j)
                         {
-                            byte blue = *source;
+                            byte red = *source;
                             byte green = *(source + 1);
-                            byte red = *(source + 2);
+                            byte blue = *(source + 2);
 
-                            *dest = red;
+                            *dest = blue;
                             *(dest + 1) = green;
-                            *(dest + 2) = blue;
+                            *(dest + 2) = red;
                             *(dest + 3) = 0xFF; //alpha
 
                             source += sourceElementsInPixel;
@@ -951,20 +951,20 @@ namespace Rendario.Applications.Common.Utils
         /// <summary>
         /// Recodes grayscale to 8-bit using external or (if not given) current minimum and maximum.
         /// </summary>
-        /// <param name="bitmapSource2">Bitmap source.</param>
+        /// <param name="bitmapSource">Bitmap source.</param>
         /// <param name="min">Minimum value.</param>
         /// <param name="max">Maximum value.</param>
         /// <returns></returns>
-        public static unsafe BitmapSource Recode(BitmapSource bitmapSource2, ushort min, ushort max)
+        public static unsafe BitmapSource Recode(BitmapSource bitmapSource, ushort min, ushort max)
         {
-            PixelFormat pf = bitmapSource2.Format;
+            PixelFormat pf = bitmapSource.Format;
 
             // Only 16-bit sources are recoded; any other format is returned unchanged, without
             // conversion to Gray8.
             if (pf.BitsPerPixel == 16)
         {
             // Recoding works on a copy, so the caller's bitmap stays unchanged.
-            WriteableBitmap copyToRecode = new WriteableBitmap(bitmapSource2);
+            WriteableBitmap copyToRecode = new WriteableBitmap(bitmapSource);
 
                 copyToRecode.Lock();
 
@@ -974,9 +974,9 @@ namespace Rendario.Applications.Common.Utils
                     min = ushort.MaxValue;
                     max = ushort.MinValue;
 
-                    for (int y = 0; y < bitmapSource2.PixelHeight; y++)
+                    for (int y = 0; y < bitmapSource.PixelHeight; y++)
                     {
-                        for (int x = 0; x < bitmapSource2.PixelWidth; x++)
+                        for (int x = 0; x < bitmapSource.PixelWidth; x++)
                         {
                             byte* ptr = (byte*)copyToRecode.BackBuffer.ToPointer();
                             ptr = ptr + y * copyToRecode.BackBufferStride;
@@ -999,9 +999,9 @@ namespace Rendario.Applications.Common.Utils
                 // values below min give a negative result, which is clamped to 0.
                 ushort valueRange = (ushort)(max - min);
 
-                for (int y = 0; y < bitmapSource2.PixelHeight; y++)
+                for (int y = 0; y < bitmapSource.PixelHeight; y++)
                 {
-                    for (int x = 0; x < bitmapSource2.PixelWidth; x++)
+                    for (int x = 0; x < bitmapSource.PixelWidth; x++)
                     {
                         byte* ptr = (byte*)copyToRecode.BackBuffer.ToPointer();
                         ptr = ptr + y * copyToRecode.BackBufferStride;
@@ -1024,22 +1024,22 @@ namespace Rendario.Applications.Common.Utils
                     }
                 }
 
-                copyToRecode.AddDirtyRect(new Int32Rect(0, 0, bitmapSource2.PixelWidth, bitmapSource2.PixelHeight));
+                copyToRecode.AddDirtyRect(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight));
                 copyToRecode.Unlock();
 
-                bitmapSource2 = copyToRecode;
+                bitmapSource = copyToRecode;
 
             FormatConvertedBitmap fcb = new FormatConvertedBitmap();
             fcb.BeginInit();
-            fcb.Source = bitmapSource2;
+            fcb.Source = bitmapSource;
             // Gray8 keeps the high part of the stretched 16-bit range.
             fcb.DestinationFormat = PixelFormats.Gray8;
             fcb.EndInit();
 
-                bitmapSource2 = fcb;
+                bitmapSource = fcb;
         }
 
-            return bitmapSource2;
+            return bitmapSource;
         }
 
         public static void PasteBitmap(WriteableBitmap destBitmap, BitmapSource srcBitmap, System.Drawing.Point position)
@@ -1400,9 +1400,9 @@ namespace Rendario.Applications.Common.Utils
             {
                 encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 // repeated attempts to handle collision/locking problems
-                int attempYs = 4;
+                int attempts = 4;
                 bool success = false;
-                while (!success && (attempYs > 0))
+                while (!success && (attempts > 0))
                 {
                     try
                     {
@@ -1415,7 +1415,7 @@ namespace Rendario.Applications.Common.Utils
                     }
                     catch
                     {
-                        if (--attempYs <= 0)
+                        if (--attempts <= 0)
                         {
                             throw;
                         }
@@ -1570,8 +1570,7 @@ namespace Rendario.Applications.Common.Utils
                 colors.Add(ConvertColor(palette.Entries[i]));
             }
 
-            BitmapPalette drawingPalette = new BitmapPalette(colors);
-            return drawingPalette;
+            return new BitmapPalette(colors);
         }
 
         /// <summary>
@@ -1649,10 +1648,10 @@ namespace Rendario.Applications.Common.Utils
             // Unlock is not in a finally block, so a failing copy leaves the bitmap locked.
             bitmap.UnlockBits(bitmapData);
 
-            System.Drawing.Imaging.ColorPalette palete = ConvertPalette(bitmapSource.Palette);
-            if (palete != null)
+            System.Drawing.Imaging.ColorPalette palette = ConvertPalette(bitmapSource.Palette);
+            if (palette != null)
             {
-                bitmap.Palette = palete;
+                bitmap.Palette = palette;
             }
             else if (bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed)
             {
@@ -1672,10 +1671,10 @@ namespace Rendario.Applications.Common.Utils
 
             bitmap.UnlockBits(bitmapData);
 
-            System.Drawing.Imaging.ColorPalette palete = ConvertPalette(bitmapSource.Palette);
-            if (palete != null)
+            System.Drawing.Imaging.ColorPalette palette = ConvertPalette(bitmapSource.Palette);
+            if (palette != null)
             {
-                bitmap.Palette = palete;
+                bitmap.Palette = palette;
             }
         }
 
@@ -1763,29 +1762,29 @@ namespace Rendario.Applications.Common.Utils
 
                 foreach (ImageFileHelper.ImagePart imagePart in imageFileHelper.GetImageParts())
                 {
-                    using (ImageBuffer imageBuffer1 = new ImageBuffer(
+                    using (ImageBuffer partBuffer = new ImageBuffer(
                         imagePart.Image.PixelHeight,
                         imagePart.Image.PixelWidth, imagePart.Image.Format))
                     {
-                        Int32Rect rect1 = new Int32Rect(0, 0, imagePart.Image.PixelWidth, imagePart.Image.PixelHeight);
-                        imagePart.Image.CopyPixels(rect1, imageBuffer1.Buffer, imageBuffer1.Size, imageBuffer1.Stride);
-                        // Each file frame is compared with the matching column strip of the
+                        Int32Rect partRect = new Int32Rect(0, 0, imagePart.Image.PixelWidth, imagePart.Image.PixelHeight);
+                        imagePart.Image.CopyPixels(partRect, partBuffer.Buffer, partBuffer.Size, partBuffer.Stride);
+                        // Each part read from the file is compared with the same region of the
                         // bitmap.
-                        CroppedBitmap croppedBitmap2 = new CroppedBitmap(
+                        CroppedBitmap croppedBitmap = new CroppedBitmap(
                             bitmap,
                             new Int32Rect(imagePart.Rect.X, imagePart.Rect.Y, imagePart.Rect.Width, imagePart.Rect.Height));
-                        using (ImageBuffer imageBuffer2 = new ImageBuffer(
-                            croppedBitmap2.PixelHeight,
-                            croppedBitmap2.PixelWidth, croppedBitmap2.Format))
+                        using (ImageBuffer croppedBuffer = new ImageBuffer(
+                            croppedBitmap.PixelHeight,
+                            croppedBitmap.PixelWidth, croppedBitmap.Format))
                         {
-                            Int32Rect rect2 = new Int32Rect(0, 0, croppedBitmap2.PixelWidth, croppedBitmap2.PixelHeight);
-                            croppedBitmap2.CopyPixels(rect2, imageBuffer2.Buffer, imageBuffer2.Size, imageBuffer2.Stride);
+                            Int32Rect croppedRect = new Int32Rect(0, 0, croppedBitmap.PixelWidth, croppedBitmap.PixelHeight);
+                            croppedBitmap.CopyPixels(croppedRect, croppedBuffer.Buffer, croppedBuffer.Size, croppedBuffer.Stride);
 
-                            byte* buffer1 = (byte*)imageBuffer1.Buffer.ToPointer();
-                            byte* buffer2 = (byte*)imageBuffer2.Buffer.ToPointer();
+                            byte* partPixels = (byte*)partBuffer.Buffer.ToPointer();
+                            byte* croppedPixels = (byte*)croppedBuffer.Buffer.ToPointer();
                             // Padding bytes are compared as well; both buffers are zero-filled at
                             // allocation, so the padding matches.
-                            if (memcmp(buffer1, buffer2, imageBuffer1.Size) != 0)
+                            if (memcmp(partPixels, croppedPixels, partBuffer.Size) != 0)
                             {
                                 return false;
                             }

@@ -21,9 +21,9 @@ namespace RENDARIO.Applications.Common.Utils
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
 
                 // Only the first Win32_OperatingSystem instance is used.
-                foreach (ManagementObject share in searcher.Get())
+                foreach (ManagementObject operatingSystem in searcher.Get())
                 {
-                    result = share["Caption"].ToString();
+                    result = operatingSystem["Caption"].ToString();
                     break;
                 }
             }
@@ -66,11 +66,11 @@ namespace RENDARIO.Applications.Common.Utils
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory");
 
                 ulong physicalMemory = 0;
-                foreach (ManagementObject share in searcher.Get())
+                foreach (ManagementObject memoryModule in searcher.Get())
                 {
                     // Capacity is summed over all memory modules, so two 8 GiB modules give
                     // 17179869184 bytes.
-                    physicalMemory += Convert.ToUInt64(share.Properties["Capacity"].Value);
+                    physicalMemory += Convert.ToUInt64(memoryModule.Properties["Capacity"].Value);
                 }
 
                 // With no rows or a zero total the result stays NaN, and the formatted text
@@ -117,11 +117,11 @@ namespace RENDARIO.Applications.Common.Utils
             {
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT MaximumSize FROM Win32_PageFileSetting");
 
-                foreach (ManagementObject share in searcher.Get())
+                foreach (ManagementObject pageFile in searcher.Get())
                 {
                     // Sizes are added in megabytes and converted per entry, so page files of 4096
                     // and 2048 give 6.0.
-                    Int32 curMax = Convert.ToInt32(share["MaximumSize"]);
+                    Int32 curMax = Convert.ToInt32(pageFile["MaximumSize"]);
                     // You can get class properties which can have null value.
                     // in this case it is not initilizaled and we don't want to use it.
                     // also Maximum size must ne more than zero.

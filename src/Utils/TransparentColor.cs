@@ -23,7 +23,7 @@ namespace Rendario.Applications.Common.Utils
         /// None is not in this list, so FromString("None") returns null.
         /// </summary>
         public readonly static TransparentColor[] AvailableColors = new TransparentColor[]{Grayscale, Inverted, Red, Green, Blue, Yellow, Cyan, Purple};
-        private double _transparancy = 1;
+        private double _transparency = 1;
 
         public string Name { get; private set; }
         public Color Color { get; private set; }
@@ -43,7 +43,7 @@ namespace Rendario.Applications.Common.Utils
         {
             get
             {
-                return _transparancy;
+                return _transparency;
             }
             private set
             {
@@ -53,10 +53,10 @@ namespace Rendario.Applications.Common.Utils
                     // created.
                     throw new ArgumentOutOfRangeException();
                 }
-                _transparancy = value;
+                _transparency = value;
                 // Alpha is the opacity times 255, truncated: 0.5 gives 127 and 1.0 gives 255. Only
                 // the alpha of Color changes, and RGB is kept.
-                this.Color = Color.FromArgb((byte)(_transparancy * 255.0), Color);
+                this.Color = Color.FromArgb((byte)(_transparency * 255.0), Color);
             }
         }
 
@@ -64,12 +64,12 @@ namespace Rendario.Applications.Common.Utils
         {
             Name = name;
             // Alpha starts at 0 and is set by the Transparency setter below. That setter must run
-            // before the multipliers, which read _transparancy and Color.A.
+            // before the multipliers, which read _transparency and Color.A.
             Color = Color.FromArgb(0, red ? 255 : 0, green ? 255 : 0, blue ? 255 : 0);
             Transparency = transparency;
-            RedMultiplier = red ? _transparancy : 0;
-            GreenMultiplier = green ? _transparancy : 0;
-            BlueMultiplier = blue ? _transparancy : 0;
+            RedMultiplier = red ? _transparency : 0;
+            GreenMultiplier = green ? _transparency : 0;
+            BlueMultiplier = blue ? _transparency : 0;
             byte alpha = this.Color.A;
             byte zero = 0;
             // The integer multipliers equal the alpha byte, not 255. At 0.5 opacity each enabled
