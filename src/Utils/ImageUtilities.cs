@@ -184,9 +184,9 @@ namespace Rendario.Applications.Common.Utils
                 const int ignore = -1;
                 IntPtr dest;
                 // -1 marks a channel that does not exist in this layout and must be skipped.
-                int sr = ignore;
-                int sg = ignore;
                 int sb = ignore;
+                int sg = ignore;
+                int sr = ignore;
                 int sa = ignore;
                 int strideSrc;
                 bool srcIsMultiByte = false;
@@ -195,17 +195,17 @@ namespace Rendario.Applications.Common.Utils
                 switch (srcImage.PixelFormat)
                 {
                     case System.Drawing.Imaging.PixelFormat.Format24bppRgb:
-                        sr = 0;
+                        sb = 0;
                         sg = 1;
-                        sb = 2;
+                        sr = 2;
                         strideSrc = 3;
                         srcIsMultiByte = true;
                         break;
 
                     case System.Drawing.Imaging.PixelFormat.Format32bppArgb:
-                        sr = 0;
+                        sb = 0;
                         sg = 1;
-                        sb = 2;
+                        sr = 2;
                         sa = 3;
                         strideSrc = 4;
                         srcIsMultiByte = true;
@@ -223,17 +223,17 @@ namespace Rendario.Applications.Common.Utils
                         throw new NotSupportedException(String.Format("PixelFormat {0} is not supported.", srcImage.PixelFormat));
                 }
 
-                int dr = ignore;
-                int dg = ignore;
                 int db = ignore;
+                int dg = ignore;
+                int dr = ignore;
                 int da = ignore;
                 if ((destImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.BGRA) && (destImage.Descriptor.Bits == 32))
                 {
                     colorAccessor = destImage.GetWriteAccess<Color>();
                     dest = colorAccessor.Ptr(destImage.Descriptor.Offset);
-                    dr = 0;
+                    db = 0;
                     dg = 1;
-                    db = 2;
+                    dr = 2;
                     da = 3;
                     destIsMultiByte = true;
                 }
@@ -243,9 +243,9 @@ namespace Rendario.Applications.Common.Utils
                     dest = colorAccessor.Ptr(destImage.Descriptor.Offset);
                     // For RGBA and RGB destinations the red and blue offsets are swapped relative
                     // to the source order.
-                    dr = 2;
+                    db = 2;
                     dg = 1;
-                    db = 0;
+                    dr = 0;
                     da = 3;
                     destIsMultiByte = true;
                 }
@@ -253,18 +253,18 @@ namespace Rendario.Applications.Common.Utils
                 {
                     colorAccessor = destImage.GetWriteAccess<Color>();
                     dest = colorAccessor.Ptr(destImage.Descriptor.Offset);
-                    dr = 2;
+                    db = 2;
                     dg = 1;
-                    db = 0;
+                    dr = 0;
                     destIsMultiByte = true;
                 }
                 else if ((destImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.BGR) && (destImage.Descriptor.Bits == 24))
                 {
                     colorAccessor = destImage.GetWriteAccess<Color>();
                     dest = colorAccessor.Ptr(destImage.Descriptor.Offset);
-                    dr = 0;
+                    db = 0;
                     dg = 1;
-                    db = 2;
+                    dr = 2;
                     destIsMultiByte = true;
                 }
                 else if ((destImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.GRAYSTRAIGHT) && (destImage.Descriptor.Bits == 8))
@@ -313,18 +313,18 @@ namespace Rendario.Applications.Common.Utils
                                 byte* destp = destScan0;
                                 for (int w = 0; w < srcImage.Width; ++w)
                                 {
-                                    byte rr = src[sr];
-                                    byte gg = src[sg];
                                     byte bb = src[sb];
+                                    byte gg = src[sg];
+                                    byte rr = src[sr];
                                     byte aa;
                                     // A source without alpha is written as fully opaque (255).
                                     if (sa >= 0)
                                         aa = src[sa];
                                     else
                                         aa = 255;
-                                    destp[dr] = rr;
-                                    destp[dg] = gg;
                                     destp[db] = bb;
+                                    destp[dg] = gg;
+                                    destp[dr] = rr;
                                     if (da >= 0)
                                         destp[da] = aa;
                                     src += strideSrc;
