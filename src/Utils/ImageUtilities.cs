@@ -1136,10 +1136,8 @@ namespace Rendario.Applications.Common.Utils
         public static BitmapSource ConvertToTransparentGrayscale(BitmapSource bitmapSource)
         {
             // Grey levels index the transparent grayscale palette, so level 0 becomes transparent.
-            var palette = new BitmapPalette(CreateTransparentGrayscalePalette().Entries
-                .Select(c => System.Windows.Media.Color.FromArgb(c.A, c.R, c.G, c.B)).ToList());
             WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight,
-                bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Indexed8, palette);
+                bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Indexed8, ConvertPalette(CreateTransparentGrayscalePalette()));
             // Any source format is first converted to 8-bit grey, one byte per pixel.
             bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             int stride = bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel / 8);
