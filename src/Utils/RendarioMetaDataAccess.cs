@@ -11,12 +11,8 @@ namespace Rendario.Applications.Common.Utils
         {
             using (RendarioTiffTagExtender tagExtender = new RendarioTiffTagExtender())
             {
-                using (Tiff tiff = Tiff.Open(filename, "r"))
+                using (Tiff tiff = OpenTiff(filename, "r"))
                 {
-                    if (tiff == null)
-                    {
-                        throw new FileLoadException(string.Format("Image file {0} not found.", filename));
-                    }
                     FieldValue[] value = tiff.GetField(RendarioTiffTagExtender.TIFFTAG_RENDARIO_PRIVATEDATA_XML);
                     ThrowIfFieldValueIsEmpty(value);
                     return MetadataQuantified.Deserialize(value[0].ToString());
@@ -29,17 +25,23 @@ namespace Rendario.Applications.Common.Utils
             using (RendarioTiffTagExtender tagExtender = new RendarioTiffTagExtender())
             {
                 string data = metaData.Serialize();
-                using (Tiff tiff = Tiff.Open(filename, "a"))
+                using (Tiff tiff = OpenTiff(filename, "a"))
                 {
-                    if (tiff == null)
-                    {
-                        throw new FileLoadException(string.Format("Image file {0} not found.", filename));
-                    }
                     tiff.SetDirectory(0);
                     tiff.SetField(RendarioTiffTagExtender.TIFFTAG_RENDARIO_PRIVATEDATA_XML, data);
                     tiff.CheckpointDirectory();
                 }
             }
+        }
+
+        private static Tiff OpenTiff(string filename, string mode)
+        {
+            Tiff tiff = Tiff.Open(filename, mode);
+            if (tiff == null)
+            {
+                throw new FileLoadException(string.Format("Image file {0} not found.", filename));
+            }
+            return tiff;
         }
 
         private static void ThrowIfFieldValueIsEmpty(FieldValue[] value)
